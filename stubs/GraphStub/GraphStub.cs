@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Json;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
@@ -126,6 +126,7 @@ public class GraphStub
     {
         var message = source.DeepClone();
         message["from"] = new JsonObject { ["emailAddress"] = new JsonObject { ["name"] = (string)user["displayName"], ["address"] = (string)user["mail"] } };
+        message["sender"] = message["from"].DeepClone();
         message["conversationId"] ??= NewId();
         message["bodyPreview"] = message["body"]?["content"]?.DeepClone();
         foreach (var key in new[] { "toRecipients", "ccRecipients", "bccRecipients", "attachments" })
@@ -162,7 +163,7 @@ public class GraphStub
         foreach (var s in subscriptions.Where(s => s.User == user && (s.Folder ?? folder) == folder))
         {
             var change = new { subscriptionId = (string)s.Subscription["id"], changeType = "created", clientState = (string)s.Subscription["clientState"], resource = $"users/{user["id"]}/messages/{message["id"]}" };
-            _ = http.PostAsJsonAsync((string)s.Subscription["notificationUrl"], new { value = new[] { change } });
+            _ = http.PostAsync((string)s.Subscription["notificationUrl"], new StringContent(JsonSerializer.Serialize(new { value = new[] { change } }), null, "application/json"));
         }
         return message.DeepClone();
     }
