@@ -64,9 +64,9 @@ public class EmailTests
     [Fact]
     public async Task Mail_is_sent_read_replied_to_drafted_and_kept_in_Sent_Items()
     {
-        await Post("SendMail", new { Subject = "Plan", Body = "<b>Hi</b>", ToEmailIDs = new[] { Bob }, Categories = new[] { "Work" }, Attachments = new[] { new { FileName = "a.txt", Data = new byte[] { 1, 2 } } } });
+        await Post("SendMail", new { Subject = "Plan", Body = "<b>Hi</b>", ToEmailIDs = new[] { Bob }, Categories = new[] { "Work" }, ExtendedProperty = "x", Attachments = new[] { new { FileName = "a.txt", Data = new byte[] { 1, 2 } } } });
         var message = await Post("GetMessage", new { EmailID = Bob, Id = (string)(await Messages(Bob, "inbox")).Single()["id"] });
-        Assert.Equal((true, "Work"), ((bool)message["isHtml"], (string)message["categories"][0]));
+        Assert.Equal((true, "Work", "x"), ((bool)message["isHtml"], (string)message["categories"][0], (string)message["extendedProperty"]));
         var attachment = await Post("GetAttachment", new { EmailID = Bob, MessageId = (string)message["id"], Id = (string)message["attachments"][0]["id"] });
         Assert.Equal(("a.txt", "AQI="), ((string)attachment["name"], (string)attachment["contentBytes"]));
         Assert.Equal(1, (int)(await Post("GetFolders", new { EmailID = Bob }))[0]["unreadItemCount"]);
@@ -76,7 +76,7 @@ public class EmailTests
         var id = (string)await Post("CreateDraft", new { Body = "Draft", ToEmailIDs = new[] { Bob } });
         Assert.Equal(id, (string)await Post("SendMail", new { Id = id }));
         Assert.Equal(2, (await Messages(Bob, "inbox")).Count);
-        // Bob's account entry keeps his new mail out of Sent Items; his reply is kept, as Graph does.
+        // Bob's account entry keeps his new mail, not his reply, out of Sent Items.
         await Send(Bob);
         Assert.Equal((2, 1), ((await Messages(Alice, "sentitems")).Count, (await Messages(Bob, "sentitems")).Count));
     }
@@ -89,7 +89,7 @@ public class EmailTests
         var cases = new (string Member, object Condition, int Count)[]
         {
             ("Subject", new { SearchValue = "Report", Type = 0 }, 2), ("Subject", new { SearchValue = "Report", Type = 1 }, 0), ("Subject", new { SearchValue = "x", Type = 4 }, 0),
-            ("To", new { SearchValue = "bob@", Type = 2 }, 2), ("ExtendedProperty", new { SearchValue = "-1", Type = 3 }, 1), ("IsRead", new { SearchValue = false }, 2),
+            ("To", new { SearchValue = Alice, Type = 0 }, 0), ("ExtendedProperty", new { SearchValue = "-1", Type = 3 }, 1), ("IsRead", new { SearchValue = false }, 2),
             ("ReceivedDateTime", new { From = new { Date = DateTime.UtcNow, Type = 0 } }, 2), ("ReceivedDateTime", new { From = new { Date = DateTime.UtcNow, Type = 3 } }, 0),
             ("SentDate", new { To = new { Date = DateTime.UtcNow.AddMinutes(-5), Type = 3, IncludeTime = true } }, 2)
         };
