@@ -70,7 +70,8 @@ public class GraphEmailService : IEmailService
     {
         var from = Sender(input);
         var message = ToMessage(input);
-        var original = client.Users[from].Messages[input.RelativeId];
+        var messages = client.Users[from].Messages;
+        var original = messages[input.RelativeId];
         var entry = setting.Emails?.FirstOrDefault(e => string.Equals(string.IsNullOrEmpty(e.EmailIDorUserID) ? setting.DefaultEmailIDorUserID : e.EmailIDorUserID, from, StringComparison.OrdinalIgnoreCase));
         await (string.IsNullOrEmpty(input.Id) ? input.MessageType switch
         {
@@ -78,7 +79,7 @@ public class GraphEmailService : IEmailService
             MessageTypes.ReplyToAll => original.ReplyAll.PostAsync(new() { Message = message }),
             MessageTypes.Forward => original.Forward.PostAsync(new() { Message = message }),
             _ => client.Users[from].SendMail.PostAsync(new() { Message = message, SaveToSentItems = entry?.SaveToSentItem ?? setting.SaveToSentItem })
-        } : client.Users[from].Messages[input.Id].Send.PostAsync());
+        } : messages[input.Id].Send.PostAsync());
         return input.Id;
     });
 
@@ -87,13 +88,14 @@ public class GraphEmailService : IEmailService
     public Task<EmailOutput<string>> CreateDraftAsync(EmailMessageBase input) => Run(async () =>
     {
         var message = ToMessage(input);
-        var original = client.Users[Sender(input)].Messages[input.RelativeId];
+        var messages = client.Users[Sender(input)].Messages;
+        var original = messages[input.RelativeId];
         return (await (input.MessageType switch
         {
             MessageTypes.ReplyTo => original.CreateReply.PostAsync(new() { Message = message }),
             MessageTypes.ReplyToAll => original.CreateReplyAll.PostAsync(new() { Message = message }),
             MessageTypes.Forward => original.CreateForward.PostAsync(new() { Message = message }),
-            _ => client.Users[Sender(input)].Messages.PostAsync(message)
+            _ => messages.PostAsync(message)
         })).Id;
     });
 

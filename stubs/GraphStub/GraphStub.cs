@@ -216,17 +216,17 @@ public class GraphStub
         switch (token)
         {
             case BinaryOperatorToken b:
-                var order = string.CompareOrdinal(Text(b.Left), Text(b.Right));
+                int Order() => string.CompareOrdinal(Text(b.Left), Text(b.Right));
                 return b.OperatorKind switch
                 {
                     And => Test(b.Left) && Test(b.Right),
                     Or => Test(b.Left) || Test(b.Right),
-                    Equal => order == 0,
-                    NotEqual => order != 0,
-                    LessThan => order < 0,
-                    GreaterThan => order > 0,
-                    LessThanOrEqual => order <= 0,
-                    _ => order >= 0
+                    Equal => Order() == 0,
+                    NotEqual => Order() != 0,
+                    LessThan => Order() < 0,
+                    GreaterThan => Order() > 0,
+                    LessThanOrEqual => Order() <= 0,
+                    _ => Order() >= 0
                 };
             case LiteralToken l:
                 return l.Value is DateTimeOffset d ? d.UtcDateTime.ToString("s") + "Z" : l.Value;

@@ -38,7 +38,7 @@ public class EmailTests
 
     async Task<JsonArray> Messages(string emailId, string folder, JsonObject search = null, int pageSize = 0, int skip = 0, bool more = false)
     {
-        var page = await Post("GetMessages", new { EmailID = emailId, FolderId = folder, Search = search, PageSize = pageSize, SkipCount = skip, DisplayProperties = new { ConversationId = true } });
+        var page = await Post("GetMessages", new { EmailID = emailId, FolderId = folder, Search = search, PageSize = pageSize, SkipCount = skip });
         Assert.Equal(more, (bool)page["morePages"]);
         return page["messages"].AsArray();
     }
