@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using static ALVOVIA.EmailCore.Domain.EmailContactInput;
 
 namespace ALVOVIA.EmailCore.Domain
 {
